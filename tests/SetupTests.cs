@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using SolteVio;
+using Xunit;
+
+public class SetupTests
+{
+    const string MenuKey = @"Software\Classes\SystemFileAssociations\.pdf\shell\SolteVio";
+    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SolteVio";
+    static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolteVio");
+
+    // Every test starts from a machine where nothing is installed.
+    public SetupTests()
+    {
+        Registry.CurrentUser.DeleteSubKeyTree(MenuKey, false);
+        Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+        if (Directory.Exists(InstallDir)) Directory.Delete(InstallDir, true);
+        if (File.Exists(InstallDir)) File.Delete(InstallDir);
+    }
+
+    static string Installed(string name) => Path.Combine(InstallDir, name);
+
+    [Fact]
+    public void SilentInstallUnpacksThePayloadAndWritesEveryIntegration()
+    {
+        Assert.Equal(0, SetupForm.Main(new[] { "/S" }));
+
+        foreach (string file in new[] { "SolteVio.exe", "UninstallSolteVio.exe", "SolteVio.ico" })
+        {
+            Assert.True(File.Exists(Installed(file)), file);
+        }
+        foreach (string verb in new[] { "01_open|", "02_compress| --compress", "03_sanitize| --sanitize", "04_standards| --standards" })
+        {
+            string[] parts = verb.Split('|');
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(MenuKey + @"\shell\" + parts[0] + @"\command"))
+            {
+                Assert.Equal("\"" + Installed("SolteVio.exe") + "\" \"%1\"" + parts[1], key.GetValue(""));
+            }
+        }
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey))
+        {
+            Assert.Equal("SolteVio Pro", key.GetValue("DisplayName"));
+            Assert.Equal("\"" + Installed("UninstallSolteVio.exe") + "\"", key.GetValue("UninstallString"));
+        }
+    }
+
+    [Fact]
+    public void SilentInstallExitsWithOneWhenItFails()
+    {
+        File.WriteAllText(InstallDir, "a file where the install folder goes");
+        Assert.Equal(1, SetupForm.Main(new[] { "/silent" }));
+    }
+
+    [Fact]
+    public void InstallDialogInstallsWithTheChosenOptionsAndCloses()
+    {
+        SetupForm form = new SetupForm();
+        form.Show();
+        CheckBox[] options = form.Controls.OfType<CheckBox>().ToArray();
+        options.First(c => c.Text.StartsWith("Register Windows Explorer")).Checked = false;
+        options.First(c => c.Text.StartsWith("Launch")).Checked = false;
+
+        form.Controls.OfType<Button>().First(b => b.Text == "Install SolteVio Pro").PerformClick();
+
+        Assert.True(File.Exists(Installed("SolteVio.exe")));
+        Assert.NotNull(Registry.CurrentUser.OpenSubKey(UninstallKey));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(MenuKey));
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void InstalledUninstallerRemovesTheKeysAndKeepsTheFolder()
+    {
+        Assert.Equal(0, SetupForm.Main(new[] { "/S" }));
+
+        MethodInfo main = Assembly.LoadFrom(Installed("UninstallSolteVio.exe")).EntryPoint;
+        Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/S" } }));
+
+        Assert.Null(Registry.CurrentUser.OpenSubKey(MenuKey));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
+        Assert.True(File.Exists(Installed("SolteVio.exe")));
+    }
+}
