@@ -9,8 +9,6 @@ using Xunit;
 
 public class MainProgramTests
 {
-    const string MenuKey = @"Software\Classes\SystemFileAssociations\.pdf\shell\SolteVio";
-
     // Shows the form with SOLTEVIO_URL at a temporary page and pumps events until the stand-in has
     // shown that page; the script, if any, is handed over in the same turn.
     static string ShowWorkspace(string filePath, string verb)
@@ -66,16 +64,9 @@ public class MainProgramTests
         string exe = typeof(MainCreatorForm).Assembly.Location;
 
         Assert.Equal(0, MainCreatorForm.Main(new[] { "--register-shell" }));
-        foreach (string verb in new[] { "01_open|", "02_compress| --compress", "03_sanitize| --sanitize", "04_standards| --standards" })
-        {
-            string[] parts = verb.Split('|');
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(MenuKey + @"\shell\" + parts[0] + @"\command"))
-            {
-                Assert.Equal("\"" + exe + "\" \"%1\"" + parts[1], key.GetValue(""));
-            }
-        }
+        SetupTests.AssertMenuCommandsRun(exe);
 
         Assert.Equal(0, MainCreatorForm.Main(new[] { "--unregister-shell" }));
-        Assert.Null(Registry.CurrentUser.OpenSubKey(MenuKey));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(SetupTests.MenuKey));
     }
 }

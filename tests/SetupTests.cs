@@ -9,7 +9,7 @@ using Xunit;
 
 public class SetupTests
 {
-    const string MenuKey = @"Software\Classes\SystemFileAssociations\.pdf\shell\SolteVio";
+    internal const string MenuKey = @"Software\Classes\SystemFileAssociations\.pdf\shell\SolteVio";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SolteVio";
     static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolteVio");
 
@@ -24,6 +24,19 @@ public class SetupTests
 
     static string Installed(string name) => Path.Combine(InstallDir, name);
 
+    // The .pdf menu's four verbs run exe with the clicked file and their own switch.
+    internal static void AssertMenuCommandsRun(string exe)
+    {
+        foreach (string verb in new[] { "01_open|", "02_compress| --compress", "03_sanitize| --sanitize", "04_standards| --standards" })
+        {
+            string[] parts = verb.Split('|');
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(MenuKey + @"\shell\" + parts[0] + @"\command"))
+            {
+                Assert.Equal("\"" + exe + "\" \"%1\"" + parts[1], key.GetValue(""));
+            }
+        }
+    }
+
     [Fact]
     public void SilentInstallUnpacksThePayloadAndWritesEveryIntegration()
     {
@@ -33,14 +46,7 @@ public class SetupTests
         {
             Assert.True(File.Exists(Installed(file)), file);
         }
-        foreach (string verb in new[] { "01_open|", "02_compress| --compress", "03_sanitize| --sanitize", "04_standards| --standards" })
-        {
-            string[] parts = verb.Split('|');
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(MenuKey + @"\shell\" + parts[0] + @"\command"))
-            {
-                Assert.Equal("\"" + Installed("SolteVio.exe") + "\" \"%1\"" + parts[1], key.GetValue(""));
-            }
-        }
+        AssertMenuCommandsRun(Installed("SolteVio.exe"));
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey))
         {
             Assert.Equal("SolteVio Pro", key.GetValue("DisplayName"));
