@@ -58,7 +58,15 @@ public class SetupTests
     public void SilentInstallExitsWithOneWhenItFails()
     {
         File.WriteAllText(InstallDir, "a file where the install folder goes");
-        Assert.Equal(1, SetupForm.Main(new[] { "/silent" }));
+        try
+        {
+            Assert.Equal(1, SetupForm.Main(new[] { "/silent" }));
+        }
+        finally
+        {
+            // The main program's tests make their WebView2 folder under the install folder.
+            File.Delete(InstallDir);
+        }
     }
 
     [Fact]
