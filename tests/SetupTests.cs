@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using Mono.Cecil;
 using SolteVio;
 using Xunit;
 
@@ -52,6 +54,29 @@ public class SetupTests
             Assert.Equal("SolteVio Pro", key.GetValue("DisplayName"));
             Assert.Equal("\"" + Installed("UninstallSolteVio.exe") + "\"", key.GetValue("UninstallString"));
         }
+    }
+
+    [Fact]
+    public void SilentInstallUnpacksFolderEntriesAndFilesInSubfolders()
+    {
+        // A copy of the setup whose payload has subfolders, as the Windows build's runtimes/ gives.
+        MemoryStream zip = new MemoryStream();
+        using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            archive.CreateEntry("runtimes/");
+            using (StreamWriter writer = new StreamWriter(archive.CreateEntry("runtimes/win-x64/native/WebView2Loader.dll").Open())) writer.Write("loader");
+        }
+        MemoryStream copy = new MemoryStream();
+        using (AssemblyDefinition setup = AssemblyDefinition.ReadAssembly(typeof(SetupForm).Assembly.Location))
+        {
+            setup.Name.Name = "SolteVioSetupCopy";
+            setup.MainModule.Resources.Clear();
+            setup.MainModule.Resources.Add(new EmbeddedResource("payload.zip", Mono.Cecil.ManifestResourceAttributes.Public, zip.ToArray()));
+            setup.Write(copy);
+        }
+
+        Assert.Equal(0, Assembly.Load(copy.ToArray()).EntryPoint.Invoke(null, new object[] { new[] { "/S" } }));
+        Assert.Equal("loader", File.ReadAllText(Installed("runtimes/win-x64/native/WebView2Loader.dll")));
     }
 
     [Fact]

@@ -195,6 +195,9 @@ namespace SolteVio
                         // FileMode.Create overwrites existing files, so running setup again
                         // replaces each payload entry in place.
                         string destPath = Path.Combine(installDir, entry.FullName);
+                        // Entries in subfolders need their folder first; a folder entry has no file.
+                        Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                        if (entry.Name.Length == 0) continue;
                         using (Stream entryStream = entry.Open())
                         using (FileStream fileStream = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {

@@ -164,7 +164,11 @@ namespace SolteVio
                     + "} })); }, 350);";
                 await webView.CoreWebView2.ExecuteScriptAsync(dispatch);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("The file could not be opened in the workspace.\n\nDetails: " + ex.Message,
+                    "SolteVio Pro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
  
         [STAThread]
