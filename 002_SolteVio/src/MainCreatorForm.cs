@@ -138,7 +138,7 @@ namespace SolteVio
                 string openModal = "";
                 string initialCategory = "View";
                 string toolboxTool = "";
-                string forcePrperties = "false";
+                string forcePrintSpool = "false";
  
                 if (pendingVerb == "--sanitize") {
                     initialCategory = "Protect";
@@ -150,7 +150,7 @@ namespace SolteVio
                     initialCategory = "Convert";
                     toolboxTool = "compress";
                 } else if (pendingVerb == "--print") {
-                    forcePrperties = "true";
+                    forcePrintSpool = "true";
                 }
  
                 // Base64 uses only A–Z, a–z, 0–9, + / and =, so it can sit inside quotes
@@ -160,7 +160,7 @@ namespace SolteVio
                 string dispatch = "setTimeout(function(){ "
                     + "window.dispatchEvent(new CustomEvent('selsalix-desktop-open-pdf', { detail: { "
                     + "name: '" + safeName + "', base64: '" + base64 + "', "
-                    + "initialCategory: '" + initialCategory + "', openModal: '" + openModal + "', toolboxTool: '" + toolboxTool + "', forcePrintSpool: " + forcePrperties + " "
+                    + "initialCategory: '" + initialCategory + "', openModal: '" + openModal + "', toolboxTool: '" + toolboxTool + "', forcePrintSpool: " + forcePrintSpool + " "
                     + "} })); }, 350);";
                 await webView.CoreWebView2.ExecuteScriptAsync(dispatch);
             }
